@@ -1,0 +1,11 @@
+using System;
+
+namespace SWF
+{
+	public class MyCancelException : Exception
+	{
+		public MyCancelException()
+		{
+		}
+	}
+}

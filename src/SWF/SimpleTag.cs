@@ -1,0 +1,27 @@
+using System.IO;
+using System.Drawing.Imaging;
+namespace SWF
+{
+	public class SimpleTag
+	{
+		public int size;
+		public int tag;
+		public byte[] data;
+		public SimpleTag( Stream stream )
+		{
+			Parse( stream );		
+		}
+		public void Parse( Stream stream )
+		{
+			ushort t = StreamUtil.ReadUShort( stream );
+			tag = (int)( t >> 6 );
+			size = (int)(t & 0x3f);
+			if ( size == 0x3f ) {
+				size = (int)StreamUtil.ReadUInt( stream );
+			}
+			data = new byte[size];
+			stream.Read( data, 0, size );
+
+		}
+	}
+}
