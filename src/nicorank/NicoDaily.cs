@@ -321,7 +321,7 @@ namespace nicorank
                     video_original_list.Add(getthumbinfo_ori.GetVideo(i));
                 }
             }
-            RankFile part2 = MakeRankingVer30(ranking_result);  // <--全部含まれる。
+            RankFile part2 = MakeRankingVer30(ranking_result, video_list, video_original_list);  // <--全部含まれる。
 
             // rank2.txtに保存
             part2.Save(GetDailyDir() + @"rank2.txt", ranking_method_for_daily_);
@@ -1433,6 +1433,7 @@ namespace nicorank
                     niconico_network_.DeleteMylist(mylist_list[i - 1], dup_video_list);
                 }
             }
+            form_.Write(builder.ToString());
         }
 
         public void Func3()

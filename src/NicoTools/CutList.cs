@@ -1,0 +1,6 @@
+namespace NicoTools
+{
+    public class CutList
+    {
+    }
+}
