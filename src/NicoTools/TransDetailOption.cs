@@ -1,0 +1,7 @@
+namespace NicoTools
+{
+    public class TransDetailOption
+    {
+        public enum TransAviKind { Normal }
+    }
+}
