@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using nicorank;
+using NicoTools;
 using Xunit;
 
 namespace tests
@@ -160,6 +161,39 @@ namespace tests
                 }
                 Assert.True(is_gold);
             }
+        }
+
+        [Fact]
+        public void ReSumupForPrepareReadsTheDaysRankingFolder()
+        {
+            PrepareDay(1, "sm2900000", true, true);
+            File.WriteAllText(day_dir_ + "rank_tag.txt", "");
+            NicoAccessTests.WriteRss("C:/niconico/daily/ranking/20090405060000/daily_all.xml", NicoAccessTests.Item("sm6590388", "ミクoriginal14", 4));
+            NicoAccessTests.WriteRss("C:/niconico/daily/ranking/20090406060000/daily_all.xml", NicoAccessTests.Item("sm6590291", "リンPV62", 4));
+            daily_.ReSumupForPrepare(mail_, password_);
+            Assert.Equal(new[] { "sm6590388", "sm2900000" }, File.ReadAllLines(day_dir_ + "rank.txt").Select(l => l.Split('\t')[0]));
+            Assert.True(new FileInfo(trans_dir_ + "sm6590388.avi").Length >= 10000);
+        }
+
+        [Fact]
+        public void RemakeReplacesTheDaysResultsBeforeTheVideo()
+        {
+            string[] ids = PrepareDay(8, null, true, true);
+            File.WriteAllText("C:/niconico/daily/nicorank_list.txt",
+                "sm1\t2009\t4\t5\t1\t1\t0\t0\t0\r\nsm2\t2009\t4\t4\t1\t1\t0\t0\t0\r\n");
+            daily_.Remake(false, null, new NicoPathManager(), mail_, password_);
+            string[] results = File.ReadAllLines("C:/niconico/daily/nicorank_list.txt");
+            Assert.Equal(new[] { "sm2" }.Concat(ids), results.Select(l => l.Split('\t')[0]));
+            Assert.StartsWith(ids[7] + "\t2009\t4\t5\t1\t8\t", results[8]);
+            Assert.True(new FileInfo("C:/niconico/daily/fin/20090405.mp4").Length > 0);
+        }
+
+        [Fact]
+        public void RunVirtualDubWritesBothPathsDoubled()
+        {
+            daily_.RunVirtualDub(@"C:\niconico\daily\20090405\", @"C:\niconico\daily\out.avi", "stubs/tools/VirtualDub", "C:/niconico/template/");
+            Assert.Equal("VirtualDub.Open(\"C:\\\\niconico\\\\daily\\\\20090405\\\\script_ranking.avs\");\r\n" +
+                "VirtualDub.SaveAVI(\"C:\\\\niconico\\\\daily\\\\out.avi\");\r\n", File.ReadAllText(day_dir_ + "vdscript.vcf"));
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using nicorank;
 using NicoTools;
 using Xunit;
@@ -97,20 +100,28 @@ namespace tests
             Assert.False(File.Exists(day_dir_ + "rank_tag.txt"));
         }
 
+        // A ranking RSS item: submitted on day (April 2009), totals 12,345 / 1,000 / 2,500, the day's 1,234 / 56 / 78.
+        internal static string Item(string id, string title, int day)
+        {
+            return "<item><title>" + title + "</title><link>http://www.nicovideo.jp/watch/" + id + "</link><description><![CDATA[" +
+                "<strong class=\"nico-info-date\">2009年04月0" + day + "日 12：30：00</strong>" +
+                "<strong class=\"nico-info-total-view\">12,345</strong><strong class=\"nico-info-total-res\">1,000</strong>" +
+                "<strong class=\"nico-info-total-mylist\">2,500</strong><strong class=\"nico-info-daily-view\">1,234</strong>" +
+                "<strong class=\"nico-info-daily-res\">56</strong><strong class=\"nico-info-daily-mylist\">78</strong>]]></description></item>";
+        }
+
+        internal static void WriteRss(string path, params string[] items)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "<rss version=\"2.0\"><channel><title>r</title>" + string.Concat(items) + "</channel></rss>");
+        }
+
         [Fact]
         public void RankingRssGivesTotalOrTermCounts()
         {
             string dir = "C:/niconico/daily/rss_test/";
-            string item = "<item><title>{0}</title><link>http://www.nicovideo.jp/watch/{0}</link><description><![CDATA[" +
-                "<strong class=\"nico-info-date\">2009年04月0{1}日 12：30：00</strong>" +
-                "<strong class=\"nico-info-total-view\">12,345</strong><strong class=\"nico-info-total-res\">1,000</strong>" +
-                "<strong class=\"nico-info-total-mylist\">2,500</strong><strong class=\"nico-info-daily-view\">1,234</strong>" +
-                "<strong class=\"nico-info-daily-res\">56</strong><strong class=\"nico-info-daily-mylist\">78</strong>]]></description></item>";
-            string rss = "<rss version=\"2.0\"><channel><title>r</title>" + string.Format(item, "sm1", 4) +
-                string.Format(item, "sm2", 6) + "</channel></rss>";
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + "daily_all.xml", rss);
-            File.WriteAllText(dir + "daily_vocaloid.xml", rss);
+            WriteRss(dir + "daily_all.xml", Item("sm1", "sm1", 4), Item("sm2", "sm2", 6));
+            WriteRss(dir + "daily_vocaloid.xml", Item("sm1", "sm1", 4), Item("sm2", "sm2", 6));
 
             List<Video> total = NicoListManager.ParseRanking(dir, new DateTime(2009, 4, 5, 20, 0, 0), NicoListManager.ParseRankingKind.TotalPoint);
             Assert.Single(total);
@@ -121,6 +132,39 @@ namespace tests
             List<Video> term = NicoListManager.ParseRanking(dir, new DateTime(2009, 4, 6, 20, 0, 0), NicoListManager.ParseRankingKind.TermPoint);
             Assert.Equal(2, term.Count);
             Assert.Equal(new[] { 1234, 56, 78 }, new[] { term[1].point.view, term[1].point.res, term[1].point.mylist });
+        }
+
+        [Fact]
+        public void Func4WritesTheOriginalsWithCachePageCounts()
+        {
+            string cache_dir = "C:/niconico/project/database/nicoran/";
+            Directory.CreateDirectory(cache_dir);
+            for (int i = 17; i <= 98; i++)
+            {
+                File.WriteAllText(cache_dir + i + "_cache.html", i % 40 == 0 ? "<a href=\"watch/sm501\">" : "");
+            }
+            WriteRss("E:/nicoran/ranking_html/2009033023_1/daily_all.xml", Item("sm501", "オリジナル曲", 4), Item("sm502", "カバー", 4));
+            Exception error = null;
+            Thread job = new Thread(() => { try { daily_.Func4(); } catch (Exception e) { error = e; } });
+            job.Start();
+            try
+            {
+                // Closes the "done." box as its user would.
+                while (!job.Join(200))
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is FormMain)).ToArray())
+                    {
+                        box.BeginInvoke(new Action(box.Close));
+                    }
+                }
+            }
+            finally
+            {
+                Directory.Delete("E:", true);
+            }
+            Assert.Null(error);
+            Assert.Equal(new[] { "sm501\t2847\t1234\t56\t78\t2009/04/04 12:30:00\tオリジナル曲\t2\t12345\t2500" },
+                Lines("C:/niconico/project/database/data5.txt"));
         }
     }
 }

@@ -24,7 +24,8 @@ namespace NicoTools
         public static List<Video> ParseRanking(string dir, DateTime date, ParseRankingKind kind)
         {
             List<Video> video_list = new List<Video>();
-            string[] files = Directory.GetFiles(dir);
+            // Mono maps backslashes in file opens but not in folder listings.
+            string[] files = Directory.GetFiles(dir.Replace('\\', '/'));
             Array.Sort(files, StringComparer.Ordinal);
             foreach (string file in files)
             {

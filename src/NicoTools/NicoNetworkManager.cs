@@ -71,8 +71,10 @@ namespace NicoTools
                             video_list.Add(video);
                         }
                     }
-                    // A page that is not full is the last one.
-                    if (!option.is_page_all || page_list.Count < search_page_size_)
+                    // A page that is not full is the last one; with the date condition, so is one that reaches
+                    // before date_from (the search is newest first).
+                    if (!option.is_page_all || page_list.Count < search_page_size_
+                        || option.is_using_condition && page_list[page_list.Count - 1].submit_date < option.date_from)
                     {
                         break;
                     }
