@@ -103,6 +103,7 @@ namespace tests
                 File.WriteAllText("C:/niconico/project/database/mylist/1-" + i + ".txt",
                     Line("sm" + (600 + i), 1, 0, DateTime.Now) + (i == 3 ? Line("sm601", 1, 0, DateTime.Now) : ""));
             }
+            form_.network_.CheckAndLoginNiconico("test@example.jp", "nicopass");
             daily_.CheckDup();
             Assert.Equal("3, 1, sm601\r\n", TestEnv.Log(form_));
         }

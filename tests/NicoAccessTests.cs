@@ -75,6 +75,17 @@ namespace tests
         }
 
         [Fact]
+        public void SumupTakesShortCandidateLists()
+        {
+            Directory.CreateDirectory(day_dir_);
+            File.WriteAllText(day_dir_ + "rank_pre_filter_ok.txt", "sm6590194\r\nsm6590388\r\n");
+            File.WriteAllText(day_dir_ + "rank_original_pre_filter_ok.txt", "sm6590194\r\n");
+            daily_.Sumup(false, null, new NicoPathManager(), mail_, "nicopass");
+            Assert.DoesNotContain("集計エラー", TestEnv.Log(form_));
+            Assert.Contains("sm6590388\t", File.ReadAllText(day_dir_ + "rank.txt"));
+        }
+
+        [Fact]
         public void Func3WritesTheMylists()
         {
             string dir = "C:/niconico/project/database/mylist/";

@@ -44,27 +44,18 @@ namespace tests
 			return B( BitConverter.GetBytes( (ushort)( code << 6 | 0x3f ) ), BitConverter.GetBytes( body.Length ), body );
 		}
 
-		[Fact]
-		public void FrameOfBuiltSwfShowsBothImages()
+		static byte[] Z( params object[] parts )
 		{
-			byte[] px = { 255, 255, 0, 0, 255, 255, 0, 0, 255, 255, 0, 0, 0, 0, 0, 0 };
+			byte[] data = B( parts );
 			MemoryStream z = new MemoryStream();
-			using ( DeflaterOutputStream d = new DeflaterOutputStream( z ) ) d.Write( px, 0, px.Length );
-			Bitmap blue = new Bitmap( 4, 4 );
-			using ( Graphics g = Graphics.FromImage( blue ) ) g.Clear( Color.Blue );
-			MemoryStream jpeg = new MemoryStream();
-			blue.Save( jpeg, ImageFormat.Jpeg );
+			using ( DeflaterOutputStream d = new DeflaterOutputStream( z ) ) d.Write( data, 0, data.Length );
+			return z.ToArray();
+		}
 
-			byte[] swf = B( Bits( 5, 15, 15, 0, 15, 160, 15, 0, 15, 160 ), 0, 12, 1, 0,
-				Tag( 36, 1, 0, 5, 2, 0, 2, 0, z.ToArray() ),
-				Tag( 32, 2, 0, Bits( 5, 15, 15, 0, 15, 40, 15, 0, 15, 40 ), 1, 0x41, 1, 0, Bits( 1, 0, 1, 0, 5, 0 ) ),
-				Tag( 26, 0x0e, 1, 0, 2, 0, Bits( 1, 0, 1, 0, 5, 8, 8, 60, 8, 20 ), Bits( 1, 0, 1, 1, 4, 9, 9, 128, 9, 256, 9, 256, 9, 256 ) ),
-				Tag( 21, 3, 0, jpeg.ToArray() ),
-				Tag( 26, 0x06, 2, 0, 3, 0, Bits( 1, 0, 1, 0, 5, 8, 8, 0, 8, 80 ) ),
-				Tag( 19, 0, 0, 0, 0, 7, 7 ),
-				0x40, 0, 0, 0 );
-
-			MemoryStream s = new MemoryStream( swf );
+		// an 8x8 SWF of these tags, a ShowFrame and the end tag; the last frame, drawn from every placement so far
+		static Bitmap Render( params object[] tags )
+		{
+			MemoryStream s = new MemoryStream( B( Bits( 5, 15, 15, 0, 15, 160, 15, 0, 15, 160 ), 0, 12, 1, 0, B( tags ), 0x40, 0, 0, 0 ) );
 			SWFRect rect = new SWFRect();
 			rect.Parse( s );
 			s.Seek( 4, SeekOrigin.Current );
@@ -82,15 +73,65 @@ namespace tests
 						foreach ( TagsPlaceObject2 p in places ) p.Place( set, frame, g );
 				}
 			}
-
 			Assert.Equal( s.Length, s.Position );
 			Assert.Equal( 8, frame.Width );
+			return frame;
+		}
+
+		// 1x1 opaque blue, id 1
+		static readonly byte[] blue_ = Tag( 36, 1, 0, 5, 1, 0, 1, 0, Z( 255, 0, 0, 255 ) );
+
+		[Fact]
+		public void FrameOfBuiltSwfShowsBothImages()
+		{
+			Bitmap blue = new Bitmap( 4, 4 );
+			using ( Graphics g = Graphics.FromImage( blue ) ) g.Clear( Color.Blue );
+			MemoryStream jpeg = new MemoryStream();
+			blue.Save( jpeg, ImageFormat.Jpeg );
+
+			// the shape's colour transform halves alpha alone
+			Bitmap frame = Render(
+				Tag( 36, 1, 0, 5, 2, 0, 2, 0, Z( 255, 255, 0, 0, 255, 255, 0, 0, 255, 255, 0, 0, 0, 0, 0, 0 ) ),
+				Tag( 32, 2, 0, Bits( 5, 15, 15, 0, 15, 40, 15, 0, 15, 40 ), 1, 0x41, 1, 0, Bits( 1, 0, 1, 0, 5, 0 ) ),
+				Tag( 26, 0x0e, 1, 0, 2, 0, Bits( 1, 0, 1, 0, 5, 8, 8, 60, 8, 20 ), Bits( 1, 0, 1, 1, 4, 9, 9, 256, 9, 256, 9, 256, 9, 128 ) ),
+				Tag( 21, 3, 0, jpeg.ToArray() ),
+				Tag( 26, 0x06, 2, 0, 3, 0, Bits( 1, 0, 1, 0, 5, 8, 8, 0, 8, 80 ) ),
+				Tag( 19, 0, 0, 0, 0, 7, 7 ) );
+
 			Color red = frame.GetPixel( 3, 1 ), jpg = frame.GetPixel( 1, 5 );
 			Assert.InRange( red.A, 127, 129 );
 			Assert.True( red.R > 250 && red.G < 5 && red.B < 5 );
 			Assert.True( jpg.A == 255 && jpg.B > 200 && jpg.R < 60 );
 			foreach ( Point p in new[] { new Point( 4, 2 ), new Point( 2, 1 ), new Point( 0, 3 ), new Point( 5, 1 ) } )
 				Assert.Equal( 0, frame.GetPixel( p.X, p.Y ).A );
+		}
+
+		[Fact]
+		public void PlacementWithoutMatrixDrawsAtOrigin()
+		{
+			Assert.Equal( Color.Blue.ToArgb(), Render( blue_, Tag( 26, 0x02, 1, 0, 1, 0 ) ).GetPixel( 0, 0 ).ToArgb() );
+		}
+
+		[Fact]
+		public void MoveOfAPlacedDepthIsRead()
+		{
+			Render( blue_, Tag( 26, 0x06, 1, 0, 1, 0, Bits( 1, 0, 1, 0, 5, 0 ) ), 0x40, 0, Tag( 26, 0x05, 1, 0, Bits( 1, 0, 1, 0, 5, 8, 8, 20, 8, 20 ) ) );
+		}
+
+		[Fact]
+		public void NamedPlacementIsRead()
+		{
+			Render( blue_, Tag( 26, 0x26, 1, 0, 1, 0, Bits( 1, 0, 1, 0, 5, 0 ), 97, 0 ) );
+		}
+
+		[Fact]
+		public void ColormappedLosslessTakesItsPalette()
+		{
+			// 2 RGBA colours (green, red), then 2x2 indices in rows padded to 4 bytes
+			Bitmap frame = Render( Tag( 36, 1, 0, 3, 2, 0, 2, 0, 1, Z( 0, 255, 0, 255, 255, 0, 0, 255, 0, 1, 0, 0, 1, 0, 0, 0 ) ),
+				Tag( 26, 0x06, 1, 0, 1, 0, Bits( 1, 0, 1, 0, 5, 0 ) ) );
+			Assert.Equal( new[] { Color.Lime.ToArgb(), Color.Red.ToArgb(), Color.Red.ToArgb() },
+				new[] { frame.GetPixel( 0, 0 ).ToArgb(), frame.GetPixel( 1, 0 ).ToArgb(), frame.GetPixel( 0, 1 ).ToArgb() } );
 		}
 
 		[Fact]

@@ -138,30 +138,31 @@ DefineShape3 = 32,
 		}
 		public void Place( Graphics graphics, int x, int y, int alpha )
 		{
-			Bitmap image = GetImage();
-			if ( alpha >= 255 ) {
-				graphics.DrawImage( image, x, y );
-			}
-			else {
-				ColorMatrix cm = new ColorMatrix();
-				cm.Matrix00=1.0f;
-				cm.Matrix11=1.0f;
-				cm.Matrix22=1.0f;
-				cm.Matrix33=alpha / 255.0f;
-				cm.Matrix44=1.0f;
+			using ( Bitmap image = GetImage() ) {
+				if ( alpha >= 255 ) {
+					graphics.DrawImage( image, x, y );
+				}
+				else {
+					ColorMatrix cm = new ColorMatrix();
+					cm.Matrix00=1.0f;
+					cm.Matrix11=1.0f;
+					cm.Matrix22=1.0f;
+					cm.Matrix33=alpha / 255.0f;
+					cm.Matrix44=1.0f;
 
-				ImageAttributes ia = new ImageAttributes();
-				ia.SetColorMatrix( cm );
-				graphics.DrawImage( image, new Rectangle(x,y,image.Width,image.Height), 0,0,image.Width, image.Height, GraphicsUnit.Pixel, ia );
+					using ( ImageAttributes ia = new ImageAttributes() ) {
+						ia.SetColorMatrix( cm );
+						graphics.DrawImage( image, new Rectangle(x,y,image.Width,image.Height), 0,0,image.Width, image.Height, GraphicsUnit.Pixel, ia );
+					}
+				}
 			}
-			image.Dispose();
 
 		}
 		public override void Save( string filename )
 		{
-			FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write );
-			Save(fs);
-			fs.Close();
+			using ( FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write ) ) {
+				Save(fs);
+			}
 		}
 		public override void Save( Stream fs )
 		{
@@ -216,7 +217,7 @@ DefineShape3 = 32,
 					tag.Place( 	graphics,
 						matrix.translate_x/20,
 						matrix.translate_y/20,
-						color_trans==null?255:color_trans.GetColorRedMult() );
+						color_trans==null?255:color_trans.GetColorAlphaMult() );
 				}
 				if ( attached_object_.GetTag() == Tags.ObjectType.DefineBitsLossLess2 ) {
 					TagsDefineBitsLossLess2 tag = (TagsDefineBitsLossLess2) attached_object_;
@@ -225,7 +226,7 @@ DefineShape3 = 32,
 						graphics,
 						matrix.translate_x/20,
 						matrix.translate_y/20,
-						color_trans==null?255:color_trans.GetColorRedMult() );
+						color_trans==null?255:color_trans.GetColorAlphaMult() );
 				}
 			}
 
@@ -253,10 +254,12 @@ DefineShape3 = 32,
 			format_ = (byte) stream.ReadByte();
 			width_ = StreamUtil.ReadUShort( stream );
 			height_ = StreamUtil.ReadUShort( stream );
+			int colors = format_ == 3 ? stream.ReadByte() + 1 : 0;	// 8bit カラーマップ形式はパレット数を持つ
+			int head = format_ == 3 ? 8 : 7;
 
-			byte[ ] buf = new byte[size - 7];  // 6+1
-			stream.Read( buf, 0, size-7 );
-			size_ = size-7;
+			byte[ ] buf = new byte[size - head];  // 6+1 (+1)
+			stream.Read( buf, 0, size-head );
+			size_ = size-head;
 			MemoryStream ms = new MemoryStream( buf );
 			InflaterInputStream fis = new InflaterInputStream( ms );
 			{
@@ -274,6 +277,19 @@ DefineShape3 = 32,
 
 			fis.Close();
 			ms.Close();
+			if ( format_ == 3 ) {
+				// RGBA のパレットと 4 バイト境界に揃えた行のインデックスを ARGB に直す
+				byte[] argb = new byte[4 * width_ * height_];
+				int pitch = ( width_ + 3 ) & ~3;
+				for ( int i = 0; i < width_ * height_; i++ ) {
+					int c = 4 * data_[4 * colors + pitch * ( i / width_ ) + i % width_];
+					argb[4 * i] = data_[c + 3];
+					argb[4 * i + 1] = data_[c];
+					argb[4 * i + 2] = data_[c + 1];
+					argb[4 * i + 3] = data_[c + 2];
+				}
+				data_ = argb;
+			}
 		}
 		public void Place( Bitmap bitmap, Graphics graphics, int x, int y, int alpha )
 		{
@@ -281,9 +297,9 @@ DefineShape3 = 32,
 		}
 		public override void Save( string filename )
 		{
-			FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write );
-			Save(fs);
-			fs.Close();
+			using ( FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write ) ) {
+				Save(fs);
+			}
 		}
 		public override void Save( Stream stream )
 		{
@@ -350,9 +366,9 @@ DefineShape3 = 32,
 		}
 		public override void Save( string filename )
 		{
-			FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write );
-			Save(fs);
-			fs.Close();
+			using ( FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write ) ) {
+				Save(fs);
+			}
 		}
 		public override void Save( Stream fs )
 		{
@@ -383,7 +399,7 @@ DefineShape3 = 32,
 			byte flags = (byte) stream.ReadByte();
 
 			depth_ = StreamUtil.ReadUShort( stream );
-			if ( (flags & 0xe1) != 0 ) {
+			if ( (flags & 0xc0) != 0 ) {
 				throw(new Exception("error"));
 			}
 			if ( (flags & (1<<1)) != 0 ) {
@@ -401,31 +417,35 @@ DefineShape3 = 32,
 		public void Place( ObjectSet object_set, Bitmap bitmap, Graphics graphics )
 		{
 			Tags tag = object_set.GetTag( object_id_ref_ );
+			if ( tag == null ) {
+				return;
+			}
+			SWFMatrix matrix = matrix_ ?? new SWFMatrix();
 			if ( tag.GetTag() == Tags.ObjectType.DefineBitsJPEG2 ) {
 				TagsDefineBitsJPEG2 tags = (TagsDefineBitsJPEG2) tag;
 				tags.Place( 	graphics,
-								matrix_.translate_x/20,
-								matrix_.translate_y/20,
-								color_trans_ == null ? 255 : color_trans_.GetColorRedMult() );
+								matrix.translate_x/20,
+								matrix.translate_y/20,
+								color_trans_ == null ? 255 : color_trans_.GetColorAlphaMult() );
 			}
 			else if ( tag.GetTag() == Tags.ObjectType.DefineBitsLossLess2 ) {
 				TagsDefineBitsLossLess2 tags = (TagsDefineBitsLossLess2) tag;
 				tags.Place( 	bitmap,
 								graphics,
-								matrix_.translate_x/20,
-								matrix_.translate_y/20,
-								color_trans_==null?255:color_trans_.GetColorRedMult() );
+								matrix.translate_x/20,
+								matrix.translate_y/20,
+								color_trans_==null?255:color_trans_.GetColorAlphaMult() );
 			}
 			else if ( tag.GetTag() == Tags.ObjectType.DefineShape3 ) {
 				TagsDefineShape3 tags = (TagsDefineShape3) tag;
-				tags.Place( bitmap, graphics, matrix_, color_trans_ );
+				tags.Place( bitmap, graphics, matrix, color_trans_ );
 			}
 		}
 		public override void Save( string filename )
 		{
-			FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write );
-			Save(fs);
-			fs.Close();
+			using ( FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write ) ) {
+				Save(fs);
+			}
 		}
 		public override void Save( Stream fs )
 		{
@@ -459,9 +479,9 @@ DefineShape3 = 32,
 		}
 		public override void Save( string filename )
 		{
-			FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write );
-			Save(fs);
-			fs.Close();
+			using ( FileStream fs = new FileStream( filename, FileMode.Create, FileAccess.Write ) ) {
+				Save(fs);
+			}
 		}
 		public override void Save( Stream fs )
 		{

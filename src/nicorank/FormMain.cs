@@ -7,7 +7,7 @@ namespace nicorank
 {
     public class FormMain : Form, MessageOut
     {
-        private NicoNetwork network_ = new NicoNetwork();
+        internal NicoNetwork network_ = new NicoNetwork();
         private CancelObject cancel_object_ = new CancelObject();
         internal DailyControl daily_control_;
         internal TextBox log_box_ = new TextBox();

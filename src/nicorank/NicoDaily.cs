@@ -456,7 +456,7 @@ namespace nicorank
             msgout_.WriteLine("wav ファイルを作成しています。");
             int exitcode = IJProcess.RunProcessAndWaitForExit(
                 path_["ffmpeg_path"],
-                "-i " + this.GetDailyDir() + "script_ranking.avs -vn -acodec pcm_s16le -ar 44100 -ac 2 \"" + wav + "\"", true);
+                "-i \"" + this.GetDailyDir() + "script_ranking.avs\" -vn -acodec pcm_s16le -ar 44100 -ac 2 \"" + wav + "\"", true);
             // Any nonzero exit code from a tool stops the whole encode. Later steps depend on that
             // file.
             if (exitcode != 0) throw new Exception("error");
@@ -921,7 +921,7 @@ namespace nicorank
             List<Video> video_original_list_all = original_original_read.GetVideoList();
 
             // top100は無条件で持ってきちゃう
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 100 && i < video_list_all.Count; i++)
             {
                 if (filter.IsThrough(video_list_all[i]))
                 {
@@ -930,7 +930,7 @@ namespace nicorank
             }
 
             // original全体の上位150件、入ってなければ入れる。
-            for (int i = 0; i < 150; i++)
+            for (int i = 0; i < 150 && i < video_original_list_all.Count; i++)
             {
                 if (filter.IsThrough(video_original_list_all[i])
                     && RankFile.SearchVideo(ranking_result_list, video_original_list_all[i].video_id) < 0)
@@ -1424,6 +1424,7 @@ namespace nicorank
                         if (check_list_list[j - 1].ContainsKey(rank_file[k]))
                         {
                             builder.Append(i.ToString() + ", " + j.ToString() + ", " + rank_file[k] + "\r\n");
+                            dup_video_list.Add(rank_file[k]);
                         }
                     }
 
