@@ -1,5 +1,4 @@
 using System.IO;
-using System.Drawing.Imaging;
 namespace SWF
 {
 	public class SimpleTag
@@ -14,8 +13,8 @@ namespace SWF
 		public void Parse( Stream stream )
 		{
 			ushort t = StreamUtil.ReadUShort( stream );
-			tag = (int)( t >> 6 );
-			size = (int)(t & 0x3f);
+			tag = t >> 6;
+			size = t & 0x3f;
 			if ( size == 0x3f ) {
 				size = (int)StreamUtil.ReadUInt( stream );
 			}

@@ -39,14 +39,14 @@ namespace SWF
 			byte has_scale = (byte)StreamUtil.GetBit( stream, ref pos, ref bits, 1 );
 			if ( has_scale != 0 ) {
 				byte nscale_bits = (byte)StreamUtil.GetBit( stream, ref pos, ref bits, 5 );
-				scale_x = (short)StreamUtil.GetBit( stream, ref pos, ref bits, (int)nscale_bits );
-				scale_y = (short)StreamUtil.GetBit( stream, ref pos, ref bits, (int)nscale_bits );
+				scale_x = (short)StreamUtil.GetBit( stream, ref pos, ref bits, nscale_bits );
+				scale_y = (short)StreamUtil.GetBit( stream, ref pos, ref bits, nscale_bits );
 			}
 			byte has_rotate_skew = (byte)StreamUtil.GetBit( stream, ref pos, ref bits, 1 );
 			if ( has_rotate_skew != 0 ) {
 				byte nscale_bits = (byte)StreamUtil.GetBit( stream, ref pos, ref bits, 5 );
-				rotate_skew0 = (short)StreamUtil.GetBit( stream, ref pos, ref bits, (int)nscale_bits );
-				rotate_skew1 = (short)StreamUtil.GetBit( stream, ref pos, ref bits, (int)nscale_bits );
+				rotate_skew0 = (short)StreamUtil.GetBit( stream, ref pos, ref bits, nscale_bits );
+				rotate_skew1 = (short)StreamUtil.GetBit( stream, ref pos, ref bits, nscale_bits );
 			}
 			int ntranslate_bits = (int)StreamUtil.GetBit( stream, ref pos, ref bits, 5 );
 			translate_x = (short)StreamUtil.GetBit( stream, ref pos, ref bits, ntranslate_bits );

@@ -40,9 +40,9 @@ namespace SWF
 			SoundStreamHead	= 18,
 			SoundStreamBlock	= 19,
 			DefineBitsJPEG2	= 21,
-DefineUnknown	= 100,
+			DefineUnknown	= 100,
 			PlaceObject2		= 26,
-DefineShape3 = 32,
+			DefineShape3	= 32,
 			DefineBitsLossLess2 	= 36
 		}
 		/// <summary>
@@ -104,7 +104,7 @@ DefineShape3 = 32,
 		public abstract void Save( string filename );
 		public abstract void Save( Stream fs );
 		public override string ToString()
-{
+		{
 			return tag_.ToString() + ", " + size_.ToString();
 		}
 	}
@@ -308,19 +308,19 @@ DefineShape3 = 32,
 			StreamUtil.WriteUInt( stream, (UInt32)(14+40+data_.Length) );	// ファイル長
 			StreamUtil.WriteUShort( stream, 0 );	// Reserved
 			StreamUtil.WriteUShort( stream, 0 );	// Reserved
-			StreamUtil.WriteUInt( stream, (UInt32) (14+40) );	// データ先頭位置
-			StreamUtil.WriteUInt( stream, (UInt32) 40 );	// オフセットへ指すヘッダサイズ　BITMAPINFOHEADER(40)固定
+			StreamUtil.WriteUInt( stream, 14+40 );	// データ先頭位置
+			StreamUtil.WriteUInt( stream, 40 );	// オフセットへ指すヘッダサイズ　BITMAPINFOHEADER(40)固定
 
-			StreamUtil.WriteUInt( stream, (UInt32) width_ );
-			StreamUtil.WriteUInt( stream, (UInt32) height_ );
-			StreamUtil.WriteUShort( stream, (UInt16) 1 );
-			StreamUtil.WriteUShort( stream, (UInt16) 32 );
-			StreamUtil.WriteUInt( stream, (UInt32) 0 );
-			StreamUtil.WriteUInt( stream, (UInt32) 34496 );
-			StreamUtil.WriteUInt( stream, (UInt32) 0 );
-			StreamUtil.WriteUInt( stream, (UInt32) 0 );
-			StreamUtil.WriteUInt( stream, (UInt32) 0 );
-			StreamUtil.WriteUInt( stream, (UInt32) 0 );
+			StreamUtil.WriteUInt( stream, width_ );
+			StreamUtil.WriteUInt( stream, height_ );
+			StreamUtil.WriteUShort( stream, 1 );
+			StreamUtil.WriteUShort( stream, 32 );
+			StreamUtil.WriteUInt( stream, 0 );
+			StreamUtil.WriteUInt( stream, 34496 );
+			StreamUtil.WriteUInt( stream, 0 );
+			StreamUtil.WriteUInt( stream, 0 );
+			StreamUtil.WriteUInt( stream, 0 );
+			StreamUtil.WriteUInt( stream, 0 );
 			for ( int i = height_-1; i >= 0; i-- ) {
 				for ( int j = 0; j < width_; j++ ) {
 					stream.WriteByte( data_[4*(i*width_+j)+3]);
