@@ -86,14 +86,14 @@ namespace tests
         }
 
         [Fact]
-        public void Func3WritesTheMylists()
+        public void DownloadMylistDatabaseWritesTheMylists()
         {
             string dir = "C:/niconico/project/database/mylist/";
             if (Directory.Exists(dir))
             {
                 Directory.Delete(dir, true);
             }
-            daily_.Func3();
+            daily_.DownloadMylistDatabase();
             Assert.Equal(25, Directory.GetFiles(dir, "1-*.txt").Length);
             string[] first = Lines(dir + "1-1.txt");
             Assert.Equal(3, first.Length);
@@ -146,7 +146,7 @@ namespace tests
         }
 
         [Fact]
-        public void Func4WritesTheOriginalsWithCachePageCounts()
+        public void CountNicorankAppearancesWritesTheOriginalsWithCachePageCounts()
         {
             string cache_dir = "C:/niconico/project/database/nicoran/";
             Directory.CreateDirectory(cache_dir);
@@ -156,7 +156,7 @@ namespace tests
             }
             WriteRss("E:/nicoran/ranking_html/2009033023_1/daily_all.xml", Item("sm501", "オリジナル曲", 4), Item("sm502", "カバー", 4));
             Exception error = null;
-            Thread job = new Thread(() => { try { daily_.Func4(); } catch (Exception e) { error = e; } });
+            Thread job = new Thread(() => { try { daily_.CountNicorankAppearances(); } catch (Exception e) { error = e; } });
             job.Start();
             try
             {

@@ -25,7 +25,7 @@ namespace NicoTools
             cancel_object_ = cancel_object;
         }
 
-        public void SetDelegateSetDonwloadInfo(StringDelegate dlg)
+        public void SetDelegateSetDownloadInfo(StringDelegate dlg)
         {
             set_download_info_ = dlg;
         }

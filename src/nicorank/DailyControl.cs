@@ -70,8 +70,8 @@ namespace nicorank
             AddJob("MakeDailyIchinenList", () => nico_daily_.MakeDailyIchinenList(new InputOutputOption(ichinen_input_box_.Text, ichinen_output_box_.Text)));
             AddJob("CalcWeeklyList", () => nico_daily_.CalcWeeklyList());
             AddJob("CheckDup", () => nico_daily_.CheckDup());
-            AddJob("Func3", () => nico_daily_.Func3());
-            AddJob("Func4", () => nico_daily_.Func4());
+            AddJob("Func3", () => nico_daily_.DownloadMylistDatabase());
+            AddJob("Func4", () => nico_daily_.CountNicorankAppearances());
             AddJob("RunVirtualDub", () => nico_daily_.RunVirtualDub(rank_pic_dir_box_.Text, generated_avi_box_.Text, vdm_path_box_.Text, template_dir_box_.Text));
             menc_label_.AutoSize = true;
             panel_.Controls.Add(menc_label_);

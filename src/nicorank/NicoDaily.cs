@@ -42,7 +42,7 @@ namespace nicorank
             nico_mylist_ = new NicoMylist(network, form_, cancel_object_);
             tag_manager_ = new NicoTagManager(network, form_, cancel_object_);
             comment_manager_ = new NicoCommentManager(network, form_, cancel_object_);
-            nico_download_.SetDelegateSetDonwloadInfo(new NicoNetworkManager.StringDelegate(form_.SetDownloadInfo));
+            nico_download_.SetDelegateSetDownloadInfo(new NicoNetworkManager.StringDelegate(form_.SetDownloadInfo));
             video_translater_.SetDelegateInformMencWatching(new VideoConverter.StringDelegate(control_.InformMencWatching));
             SetStartTime(DateTime.Now);
 
@@ -122,7 +122,7 @@ namespace nicorank
         {
             try
             {
-                string numberfile = nico_download_.DownloadRanking(download_kind_for_daily_, path_["rank_dl_dir"]);
+                string ranking_dir_name = nico_download_.DownloadRanking(download_kind_for_daily_, path_["rank_dl_dir"]);
                 InputOutputOption iooption = new InputOutputOption("",
                     this.GetDailyDir() + path_["rank_file_tag_name"],
                     GetCustomFormatForDaily());
@@ -141,7 +141,7 @@ namespace nicorank
                 filter.Parse(IJFile.Read(path_["filter_path"]));
 
                 MakeCandidateVer30(ranking_result, new RankFile(GetDailyDir() + path_["rank_file_tag_name"],
-                    GetCustomFormatForDaily()), numberfile, filter);
+                    GetCustomFormatForDaily()), ranking_dir_name, filter);
                 // ↓
                 // rank_file_pre_name
                 // rank_file_original_pre_name
@@ -391,10 +391,10 @@ namespace nicorank
             // rank.txtの得票数のところ
             int first_rank_point = rank.GetVideo(0).point.CalcScore(ranking_method_for_daily_);
             // Index 7 is eighth place, so the rank file must hold at least 8 entries.
-            int ninth_rank_point = rank.GetVideo(7).point.CalcScore(ranking_method_for_daily_);
+            int eighth_rank_point = rank.GetVideo(7).point.CalcScore(ranking_method_for_daily_);
             // History positions 8 and 1 are looked up against the eighth-place and first-place
             // scores.
-            int nineth_rank_his = ranking_result.GetHistoryRank(8, ninth_rank_point, ranking_method_for_daily_);
+            int eighth_rank_his = ranking_result.GetHistoryRank(8, eighth_rank_point, ranking_method_for_daily_);
             int first_rank_his = ranking_result.GetHistoryRank(1, first_rank_point, ranking_method_for_daily_);
             int all_day_highest = ranking_result.GetAllDays();
             // This count assumes the layout built by MakeRankingVer30: 8 ranked slots plus 4 more
@@ -403,7 +403,7 @@ namespace nicorank
             int num_of_original = rank.Count - 8 - 4;
 
             // 画像生成
-            MakePicture(rank_pic_dir, ninth_rank_point, nineth_rank_his,
+            MakePicture(rank_pic_dir, eighth_rank_point, eighth_rank_his,
                 first_rank_point, first_rank_his, all_day_highest, num_of_original);
 
             // アップロード文生成
@@ -648,15 +648,13 @@ namespace nicorank
         }
         public void MakePicture(string rank_pic_dir, int eighth_rank_point, int eighth_his_rank, int first_rank_point, int first_his_rank, int all_his_rank, int num_of_original)
         {
-            string temp;
-            string layout;
-            Layout layout_;
+            string title;
+            Layout layout;
 
-            temp = (start_time_.Year - 2000).ToString("00") + "\t" + start_time_.Month.ToString("00") + "\t" + start_time_.Day.ToString("00");
-            layout = IJFile.Read(@"C:\niconico\template\layout\layout_title.txt");
-            layout_ = new Layout(layout);
+            title = (start_time_.Year - 2000).ToString("00") + "\t" + start_time_.Month.ToString("00") + "\t" + start_time_.Day.ToString("00");
+            layout = new Layout(IJFile.Read(@"C:\niconico\template\layout\layout_title.txt"));
             // The title text is two-digit year, month and day separated by tabs.
-            layout_.SaveOneOfPicture(rank_pic_dir + @"title.png", temp);
+            layout.SaveOneOfPicture(rank_pic_dir + @"title.png", title);
 
 
             string op1 = IJStringUtil.ToStringWithComma(eighth_rank_point) + "\t" +
@@ -665,17 +663,17 @@ namespace nicorank
             string op2 = IJStringUtil.ToStringWithComma(first_rank_point) + "\t" +
                 first_his_rank.ToString() + "\t" + all_his_rank.ToString();
 
-            layout_ = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op2.txt"));
-            layout_.SaveOneOfPicture(rank_pic_dir + @"op2.png", op1);
+            layout = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op2.txt"));
+            layout.SaveOneOfPicture(rank_pic_dir + @"op2.png", op1);
 
-            layout_ = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op3.txt"));
-            layout_.SaveOneOfPicture(rank_pic_dir + @"op3.png", op2);
+            layout = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op3.txt"));
+            layout.SaveOneOfPicture(rank_pic_dir + @"op3.png", op2);
 
-            layout_ = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op4.txt"));
-            layout_.SaveOneOfPicture(rank_pic_dir + @"op4.png", num_of_original.ToString());
+            layout = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op4.txt"));
+            layout.SaveOneOfPicture(rank_pic_dir + @"op4.png", num_of_original.ToString());
 
-            layout_ = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op5.txt"));
-            layout_.SaveOneOfPicture(rank_pic_dir + @"op5.png", op2);
+            layout = new Layout(IJFile.Read(@"C:\niconico\project\ver28\layout_op5.txt"));
+            layout.SaveOneOfPicture(rank_pic_dir + @"op5.png", op2);
 
         }
 
@@ -1250,20 +1248,18 @@ namespace nicorank
             // The day offset is Tuesday (2) minus today's weekday minus 7. On a Thursday (4) that
             // is -9 days, and on a Sunday (0) it is -5 days. Either way it lands on a Tuesday of
             // the previous week.
-            DateTime past_monday_pre = now.AddDays((int)DayOfWeek.Tuesday - (int)now.DayOfWeek - 7);
-            DateTime past_monday = past_monday_pre.Date;
-            past_monday = past_monday.AddHours(17.0);
-            DateTime past_monday2 = past_monday;
+            DateTime week_start = now.AddDays((int)DayOfWeek.Tuesday - (int)now.DayOfWeek - 7).Date;
+            week_start = week_start.AddHours(17.0);
             // The collection window starts at 17:00 on that day and ends at 17:00 eight days
             // later. Both ends are inclusive.
-            DateTime past_sunday = past_monday2.AddDays(6 + 2);
+            DateTime week_end = week_start.AddDays(6 + 2);
             string[] lines = IJStringUtil.SplitWithCRLF(IJFile.Read(path_["result_list_path"]));
 
             // 先週分を収集してLineに入れる
             List<string> line = new List<string>();
             for (int i = 0; i < lines.Length; i++)
             {
-                for (DateTime dt = past_monday2; dt <= past_sunday; dt = dt.AddDays(1))
+                for (DateTime dt = week_start; dt <= week_end; dt = dt.AddDays(1))
                 {
                     string date_part = dt.ToString("yyyy\tM\td");
                     // The first 10 characters of each result line are skipped before matching the
@@ -1280,13 +1276,13 @@ namespace nicorank
 
             // 新着も収集する
             RankFile new_get_file = new RankFile(
-                @"E:\nicoran\gen\" + (past_sunday.AddDays(1).ToString("yyyyMMdd")) + @"\rank_tag.txt",
+                @"E:\nicoran\gen\" + week_end.AddDays(1).ToString("yyyyMMdd") + @"\rank_tag.txt",
                 this.GetCustomFormatForDaily());
             // This reads exactly the first 100 entries, so the file must hold at least that many.
             for (int i = 0; i < 100; i++)
             {
                 Video v = new_get_file.GetVideo(i);
-                if (past_monday2 <= v.submit_date && v.submit_date <= past_sunday)
+                if (week_start <= v.submit_date && v.submit_date <= week_end)
                 {
                     line.Add(v.video_id);
                 }
@@ -1437,7 +1433,7 @@ namespace nicorank
             form_.Write(builder.ToString());
         }
 
-        public void Func3()
+        public void DownloadMylistDatabase()
         {
             string[][] mylist_list = new string[][] {
                 new string[] {"11593640","11595831","11609483","11611853","11625834",
@@ -1463,7 +1459,7 @@ namespace nicorank
                 }
             }
         }
-        public void Func4()
+        public void CountNicorankAppearances()
         {
             List<string> nicorank_caches = new List<string>();
             for (int i = 17; i <= 98; i++)
