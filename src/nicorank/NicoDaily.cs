@@ -582,9 +582,8 @@ namespace nicorank
             }
             for (int i = 8; i < rank_file.Count && i < 34; i++)
             {
-                // 97 is 'a', so entries 8 to 33 are labelled a to z. This is why the loop stops
-                // before 34.
-                builder.Append((char)(97 + i - 8));
+                // Entries 8 to 33 are labelled a to z. This is why the loop stops before 34.
+                builder.Append((char)('a' + i - 8));
                 builder.Append(" ");
                 builder.Append(rank_file[i]);
                 builder.Append(" ");
@@ -681,7 +680,7 @@ namespace nicorank
         string vdm_path, string template_dir)
         {
             string tempfile = rank_pic_dir + @"vdscript.vcf";
-            string inputfile = (rank_pic_dir + @"script_ranking.avs");
+            string inputfile = rank_pic_dir + @"script_ranking.avs";
             // Backslashes are doubled before being put into the script template.
             inputfile = inputfile.Replace(@"\", @"\\");
             generated_avi_path = generated_avi_path.Replace(@"\", @"\\");
@@ -1087,7 +1086,7 @@ namespace nicorank
                     // Only videos aged 2 to 7 days at the start time qualify, and only if they are
                     // absent from both parts of the past results.
                     if (span.TotalDays >= 2.0 &&
-                        (start_time_ - video_original_list[i].submit_date).TotalDays <= 7.0)
+                        span.TotalDays <= 7.0)
                     {
 
                         string id = video_original_list[i].video_id;
@@ -1203,7 +1202,7 @@ namespace nicorank
                 // Only videos between 3 and 30 hours old at the start time, and absent from both
                 // parts of the past results, pass. They are then ordered by VideoPickupComparer.
                 if (span.TotalHours >= 3.0
-                    && (start_time_ - video_list[i].submit_date).TotalHours <= 30.0)
+                    && span.TotalHours <= 30.0)
                 {
                     string id = video_list[i].video_id;
                     if (!ranking_result.IsExistPart1(id) && !ranking_result.IsExistPart2(id))
@@ -1391,10 +1390,10 @@ namespace nicorank
                 "11720215","11720216","11720218","11738385"
             };
             List<Dictionary<string, string>> check_list_list = new List<Dictionary<string, string>>();
-            for (int i = 1; i <= 19; i++)
+            for (int i = 1; i <= mylist_list.Length; i++)
             {
                 Dictionary<string, string> temp = new Dictionary<string, string>();
-                RankFile rank_file = new RankFile(@"C:\niconico\project\database\mylist\1-" + (i).ToString() + ".txt",
+                RankFile rank_file = new RankFile(@"C:\niconico\project\database\mylist\1-" + i.ToString() + ".txt",
                         new RankFileCustomFormat());
                 for (int j = 0; j < rank_file.Count; j++)
                 {
@@ -1406,10 +1405,10 @@ namespace nicorank
 
             StringBuilder builder = new StringBuilder();
 
-            for (int i = 1; i <= 19; i++)
+            for (int i = 1; i <= mylist_list.Length; i++)
             {
                 List<string> dup_video_list = new List<string>();
-                RankFile rank_file = new RankFile(@"C:\niconico\project\database\mylist\1-" + (i).ToString() + ".txt",
+                RankFile rank_file = new RankFile(@"C:\niconico\project\database\mylist\1-" + i.ToString() + ".txt",
                         new RankFileCustomFormat());
                 // Each list is compared only against the lists before it, so every duplicate pair
                 // is reported once.
@@ -1443,14 +1442,14 @@ namespace nicorank
                 "11755289","11769816","11772059","11772063","11781238"},
         new string[]{"11779864"}};
 
-            for (int i = 1; i <= 2; i++)
+            for (int i = 1; i <= mylist_list.Length; i++)
             {
                 // File names are "i-j.txt" with 1-based indexes matching the position in each id
                 // array.
                 for (int j = 1; j <= mylist_list[i - 1].Length; j++)
                 {
                     InputOutputOption iooption = new InputOutputOption("",
-                        @"C:\niconico\project\database\mylist\" + (i).ToString() + "-" + (j).ToString() + ".txt");
+                        @"C:\niconico\project\database\mylist\" + i.ToString() + "-" + j.ToString() + ".txt");
                     nico_download_.MylistSearch(mylist_list[i - 1][j - 1], iooption,
                        new RankingMethod(HoseiKind.Vocaran, SortKind.Nothing, 25));
 
